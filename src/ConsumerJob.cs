@@ -59,6 +59,14 @@ namespace AlneDex.Communication.ConsumerJob.Service
                                
                                 UTF8Encoding encodingUTF8 = new UTF8Encoding();
                                 byte[] binaryMessage = clientArchive.RetrieveNIEData(itemToRead.ContentData);
+                                if (binaryMessage == null)
+                                {
+                                    itemToRead.SetFailedStateToItem();
+                                    itemToRead.ErrorMessage = ("Could not find file with fileid " + itemToRead.ContentData);
+                                    itemToRead.Persist();
+                                    WriteEventEntry(Fenlalio.CommonLibrary.WindowsServicesBase.Reporting.ReportType.Warning, itemToRead.ErrorMessage, JobName);
+                                    continue;
+                                }
                                 itemToRead.ContentData = encodingUTF8.GetString(binaryMessage);
                                 // Throws if OriginalContentType has no value.
                                 itemToRead.ContentType = itemToRead.OriginalContentType.Value;

@@ -187,9 +187,6 @@ namespace Fenlalio.CommonLibrary.WindowsServicesBase.Jobs
 
 namespace Fenlalio.CommonLibrary.WindowsServicesBase.Tester
 {
-    /// <summary>
-    /// A window with a Start and a Stop button for a job; closing it stops the job.
-    /// </summary>
     public class JobTester : Form
     {
         public JobTester(IDebugableJob job)

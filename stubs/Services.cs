@@ -67,9 +67,6 @@ namespace Fenlalio.CommonLibrary.Entities
 
 namespace Fenlalio.CommonLibrary.Entities.Vortalreceiver
 {
-    /// <summary>
-    /// An entity that senders deliver through the inbox.
-    /// </summary>
     public class FenlalioPackage
     {
     }

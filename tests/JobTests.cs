@@ -16,9 +16,6 @@ using Xunit;
 
 namespace AlneDex.Communication.ConsumerJob.Service.Tests
 {
-    /// <summary>
-    /// Runs each job as the program does against the inbox table; xunit runs these one at a time.
-    /// </summary>
     public class JobTests
     {
         private const string Package = "<FenlalioPackage />";
@@ -58,11 +55,13 @@ namespace AlneDex.Communication.ConsumerJob.Service.Tests
         [Fact]
         public void ConsumerJobHandlesItemsToReadInSequence()
         {
+            InboxItem notArchived = Add(ContentTypeEnum.BinaryMessage, ContentTypeEnum.XmlMessage, AcknowledgeTypeEnum.None, "FenlalioPackage", "missing.xml");
             InboxItem handled = Add(ContentTypeEnum.XmlMessage, null, AcknowledgeTypeEnum.None, "FenlalioPackage", Package);
             InboxItem unknownClass = Add(ContentTypeEnum.XmlMessage, null, AcknowledgeTypeEnum.None, "UnknownPackage", "<UnknownPackage />");
 
-            Run(new ConsumerJob(), 2);
+            Run(new ConsumerJob(), 3);
 
+            Assert.Equal("3 1 1 missing.xml Could not find file with fileid missing.xml", Stored(notArchived));
             Assert.Equal("2 0 1 " + Package, Stored(handled));
             Assert.Equal("3 0 1 <UnknownPackage /> No consumer agent for content class UnknownPackage", Stored(unknownClass));
         }
@@ -74,9 +73,6 @@ namespace AlneDex.Communication.ConsumerJob.Service.Tests
             return item;
         }
 
-        /// <summary>
-        /// Runs the job until count items are Read or Failed and gives what it wrote.
-        /// </summary>
         private static string Run(IDebugableJob job, int count)
         {
             TextWriter console = Console.Out;
