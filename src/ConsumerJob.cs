@@ -33,7 +33,7 @@ namespace AlneDex.Communication.ConsumerJob.Service
         {
             // The items are not marked in process here, so each run works only on what this query
             // returns.
-            EntityList<InboxItem> itemsToProcess = ((InboxItemRepositoryGenerated)InboxItemGenerated.Repository).InboxItemGetFirstItemToRead();
+            EntityList<InboxItem> itemsToProcess = InboxItemGenerated.Repository.InboxItemGetFirstItemToRead();
 
             if (itemsToProcess.Count > 0)
             {

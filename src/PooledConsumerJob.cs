@@ -149,7 +149,7 @@ namespace AlneDex.Communication.ConsumerJob.Service
                                 item.VersionNumber += 1;
                             }
 
-                            ((InboxItemRepositoryGenerated)InboxItemGenerated.Repository).InboxItemUpdateItemState(idList, InboxStateEnum.InProcess);
+                            InboxItemGenerated.Repository.InboxItemUpdateItemState(idList, InboxStateEnum.InProcess);
                         }
                     }
                     finally

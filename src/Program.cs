@@ -5,7 +5,6 @@ using System.ServiceProcess;
 using System.Windows.Forms;
 using Fenlalio.CommonLibrary.Entities;
 using Fenlalio.CommonLibrary.Entities.Vortalreceiver;
-using Fenlalio.CommonLibrary.WindowsServicesBase.DebugableJob;
 using Fenlalio.CommonLibrary.WindowsServicesBase.Tester;
 
 #endregion
@@ -29,7 +28,7 @@ namespace AlneDex.Communication.ConsumerJob.Service
             {
                 // The job is hosted in a Windows Forms tester so it can be run without installing
                 // the service.
-                Application.Run(new JobTester((IDebugableJob)new PooledConsumerJob()));
+                Application.Run(new JobTester(new PooledConsumerJob()));
             }
             else
             {
